@@ -33,7 +33,7 @@ internal static class Discovery {
 
     static void Report(ulong address, string stage, string outcome) {
         if (!diagnose) return;
-        System.Console.Error.WriteLine(Clock.ElapsedMilliseconds + "ms " + Address(address) + " " + stage + " " + outcome);
+        Console.Error.WriteLine(Clock.ElapsedMilliseconds + "ms " + Address(address) + " " + stage + " " + outcome);
     }
 
     static bool Name(string value) {
@@ -108,7 +108,7 @@ internal static class Discovery {
     }
 
     static void Main(string[] args) {
-        System.Console.OutputEncoding = new UTF8Encoding(false);
+        Console.OutputEncoding = new UTF8Encoding(false);
         if (args.Length == 1 && args[0] == "--self-test") {
             var identity = Encoding.UTF8.GetBytes("{\"schema_version\":3,\"provisioning_protocol_version\":2,\"security_profile\":\"NEXUSAOS_LOCAL_AEAD_V2\",\"device_id\":\"box-01\",\"display_name\":\"办公室盒子\"}");
             var parsed = ParseIdentity(identity);
