@@ -12,7 +12,6 @@ using System.Web.Script.Serialization;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Foundation;
 
 internal static class Discovery {
     static readonly Guid ServiceId = new Guid("f6c7b7a0-5a0f-4b7f-9f3f-4d3f7b5a1000");
@@ -118,7 +117,7 @@ internal static class Discovery {
         diagnose = args.Length == 1 && args[0] == "--diagnose";
         foreach (var raw in args) if (raw.StartsWith("--known=", StringComparison.Ordinal)) { var value = raw.Substring(8); ulong parsed; if (!Regex.IsMatch(value, "^(?:[0-9A-Fa-f]{2}:){5}[0-9A-Fa-f]{2}$")) continue; if (ulong.TryParse(value.Replace(":", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out parsed)) Known.Add(parsed); }
         var watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
-        typeof(BluetoothLEAdvertisementWatcher).GetMethod("add_Received").Invoke(watcher, new object[] { new TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs>(Received) });
+        watcher.Received += Received;
         try { watcher.Start(); Thread.Sleep(diagnose ? 30000 : 61000); }
         finally { watcher.Stop(); lock (Gate) { stopped = true; } }
     }
