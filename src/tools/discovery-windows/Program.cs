@@ -35,7 +35,7 @@ internal static class Discovery {
         Console.Error.WriteLine(Clock.ElapsedMilliseconds + "ms " + Address(address) + " " + stage + " " + outcome);
     }
 
-    static bool Name(string value) {
+    static bool IsValidName(string value) {
         return !string.IsNullOrEmpty(value) && value.Length <= 64 && !Control.IsMatch(value);
     }
 
@@ -62,7 +62,7 @@ internal static class Discovery {
         object schema, protocol, profile, device;
         if (root == null || !root.TryGetValue("schema_version", out schema) || !Equals(schema, 3) || !root.TryGetValue("provisioning_protocol_version", out protocol) || !Equals(protocol, 2) || !root.TryGetValue("security_profile", out profile) || !Equals(profile, "NEXUSAOS_LOCAL_AEAD_V2") || !root.TryGetValue("device_id", out device) || !(device is string) || !DeviceId.IsMatch((string)device)) return null;
         object display; var result = new Dictionary<string, string> { { "deviceId", (string)device } };
-        if (root.TryGetValue("display_name", out display) && display is string && Name((string)display)) result.Add("displayName", (string)display);
+        if (root.TryGetValue("display_name", out display) && display is string && IsValidName((string)display)) result.Add("displayName", (string)display);
         return result;
     }
 
@@ -97,11 +97,11 @@ internal static class Discovery {
                 }
             }
             if (displayIdentity != null) Emit(address, advertisedName, displayIdentity);
-        } catch (Exception exm) { Report(address, "probe", exm.GetType().Name); } finally { Probes.Release(); }
+        } catch (Exception ex) { Report(address, "probe", ex.GetType().Name); } finally { Probes.Release(); }
     }
 
     static void Received(BluetoothLEAdvertisementWatcher watcher, BluetoothLEAdvertisementReceivedEventArgs args) {
-        string name; lock (Gate) { if (stopped) return; if (args.Advertisement.ServiceUuids.Contains(ServiceId) && Services.Count < 128) Services.Add(args.BluetoothAddress); name = args.Advertisement.LocalName; if (Name(name) && (Names.ContainsKey(args.BluetoothAddress) || Names.Count < 256)) Names[args.BluetoothAddress] = name; if (!Services.Contains(args.BluetoothAddress) || !Names.TryGetValue(args.BluetoothAddress, out name) || Seen.Contains(args.BluetoothAddress) || Seen.Count >= 128) return; Seen.Add(args.BluetoothAddress); }
+        string name; lock (Gate) { if (stopped) return; if (args.Advertisement.ServiceUuids.Contains(ServiceId) && Services.Count < 128) Services.Add(args.BluetoothAddress); name = args.Advertisement.LocalName; if (IsValidName(name) && (Names.ContainsKey(args.BluetoothAddress) || Names.Count < 256)) Names[args.BluetoothAddress] = name; if (!Services.Contains(args.BluetoothAddress) || !Names.TryGetValue(args.BluetoothAddress, out name) || Seen.Contains(args.BluetoothAddress) || Seen.Count >= 128) return; Seen.Add(args.BluetoothAddress); }
         Emit(args.BluetoothAddress, name); Report(args.BluetoothAddress, "addressType", args.BluetoothAddressType.ToString());
         if (!Known.Contains(args.BluetoothAddress)) Task.Run(() => Probe(args.BluetoothAddress, args.BluetoothAddressType, name));
     }
